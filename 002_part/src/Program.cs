@@ -36,7 +36,7 @@ internal class Agent : ServiceBase
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             var config = serializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(File.ReadAllText(Path.Combine(root, "config.json")));
             Uri uri = new Uri(config["baseUrl"] + "heartbeat.php");
-            if (uri.Scheme != "https" || uri.Host != "server.example") throw new Exception("Invalid server");
+            if (uri.Scheme != "https" || uri.Host != "parental.service.example") throw new Exception("Invalid server");
             string token = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(config["token"]), null, DataProtectionScope.LocalMachine));
             ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
