@@ -1,6 +1,7 @@
 # Stand-in for the parental API server (enroll.php, heartbeat.php at
 # https://parental.service.example/parental-api/), which can't be had here. Parent accounts are
-# in accounts.json beside this file; issued tokens are kept in memory.
+# in accounts.json beside this file; issued tokens are kept in memory. Its certificate and key are
+# made once a machine by start.sh in /var/lib/parental-api, where its log goes too.
 import http.server, json, os, secrets, ssl
 
 here = os.path.dirname(os.path.abspath(__file__))
@@ -42,6 +43,6 @@ class Api(http.server.BaseHTTPRequestHandler):
 
 server = http.server.ThreadingHTTPServer(('', 443), Api)
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-context.load_cert_chain(os.path.join(here, 'cert.pem'), os.path.join(here, 'key.pem'))
+context.load_cert_chain('/var/lib/parental-api/cert.pem', '/var/lib/parental-api/key.pem')
 server.socket = context.wrap_socket(server.socket, server_side=True)
 server.serve_forever()

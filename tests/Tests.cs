@@ -92,7 +92,7 @@ public class Tests {
         Desktop.Enroll(User, Password);
         var config = ReadConfig();
         Assert.Equal("heartbeat accepted", RunAgent());
-        Assert.Contains("heartbeat accepted " + config["deviceId"], File.ReadAllText(Path.Combine(Stubs, "server.log")));
+        Assert.Contains("heartbeat accepted " + config["deviceId"], File.ReadAllText("/var/lib/parental-api/server.log"));
         config["token"] = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes("never-issued"), null, DataProtectionScope.LocalMachine));
         File.WriteAllText(Config, Json.Serialize(config));
         Assert.Equal("heartbeat failed; retry in five minutes", RunAgent());
