@@ -17,7 +17,7 @@ if [ -z "$DISPLAY" ]; then
   export DISPLAY=:99
   Xvfb :99 -screen 0 1024x768x24 >/dev/null 2>&1 &
 fi
-sleep 1
+for i in 1 2 3 4 5 6 7 8 9 10; do xdotool getdisplaygeometry >/dev/null 2>&1 && break; sleep 1; done
 pgrep -x trayer >/dev/null || trayer --edge top >/dev/null 2>&1 &
 sleep 1
 [ $# -eq 0 ] || exec "$@"
