@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Net;
@@ -34,11 +35,11 @@ internal class Agent : ServiceBase
         try
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            var config = serializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(File.ReadAllText(Path.Combine(root, "config.json")));
+            var config = serializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(root, "config.json")));
             Uri uri = new Uri(config["baseUrl"] + "heartbeat.php");
             if (uri.Scheme != "https" || uri.Host != "parental.service.example") throw new Exception("Invalid server");
             string token = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(config["token"]), null, DataProtectionScope.LocalMachine));
-            ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             request.AllowAutoRedirect = false;
             request.Timeout = 15000;
@@ -54,7 +55,7 @@ internal class Agent : ServiceBase
                 if (response.StatusCode != HttpStatusCode.OK) throw new Exception("Heartbeat rejected");
                 using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                 {
-                    var body = serializer.Deserialize<System.Collections.Generic.Dictionary<string,object>>(reader.ReadToEnd());
+                    var body = serializer.Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
                     if (!body.ContainsKey("ok") || !true.Equals(body["ok"])) throw new Exception("Missing acknowledgment");
                 }
             }

@@ -6,6 +6,7 @@ using System.ServiceProcess;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Principal;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -60,7 +61,7 @@ class Desktop {
         request.ReadWriteTimeout = 15000;
         request.Method = "POST";
         request.ContentType = "application/json";
-        var payload = System.Text.Encoding.UTF8.GetBytes(jss.Serialize(new { username = username, password = password, deviceId = deviceId, name = Environment.MachineName, os = "windows" }));
+        var payload = Encoding.UTF8.GetBytes(jss.Serialize(new { username = username, password = password, deviceId = deviceId, name = Environment.MachineName, os = "windows" }));
         // The serialized credentials are wiped from the buffer even when sending fails.
         try { using (var stream = request.GetRequestStream()) stream.Write(payload, 0, payload.Length); }
         finally { Array.Clear(payload, 0, payload.Length); }
@@ -77,7 +78,7 @@ class Desktop {
             config["baseUrl"] = "https://parental.service.example/parental-api/";
             // LocalMachine scope lets any account on this computer decrypt the token, such as the
             // background service, but the token cannot be decrypted on another machine.
-            config["token"] = Convert.ToBase64String(ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes((string)result["apiToken"]), null, DataProtectionScope.LocalMachine));
+            config["token"] = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes((string)result["apiToken"]), null, DataProtectionScope.LocalMachine));
             // An existing thumbprint is never overwritten; it is only created empty when missing.
             if (!config.ContainsKey("publisherThumbprint")) config["publisherThumbprint"] = "";
             File.WriteAllText(path, jss.Serialize(config));

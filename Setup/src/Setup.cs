@@ -35,7 +35,7 @@ class Setup {
             // permissions.
             Directory.CreateDirectory(dest, ds);
 
-            using (System.IO.Stream payload = typeof(Setup).Assembly.GetManifestResourceStream("payload.zip")) {
+            using (Stream payload = typeof(Setup).Assembly.GetManifestResourceStream("payload.zip")) {
                 using (ZipArchive zip = new ZipArchive(payload, ZipArchiveMode.Read)) {
                     foreach (ZipArchiveEntry entry in zip.Entries) {
                         // Only root-level files are accepted; any entry with a folder part in its
@@ -53,7 +53,6 @@ class Setup {
             psi.Arguments = "-STA -NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(dest, "Install.ps1") + "\"" + (upgrade ? " -Upgrade" : "");
 
             if (upgrade) {
-                psi.CreateNoWindow = true;
                 psi.Arguments = "-NonInteractive " + psi.Arguments;
             }
 
